@@ -114,9 +114,10 @@ internal static class CybeNex
         // The one-time code travels in a header, not in the body.
         req.Headers["X-Quareno-Edit-Token"] = code;
         byte[] body = Utf8.GetBytes("{\"action\":\"" + action + "\",\"params\":{}}");
-        using (Stream s = req.GetRequestStream()) { s.Write(body, 0, body.Length); }
         try
         {
+            // Without a connection the request stream already throws.
+            using (Stream s = req.GetRequestStream()) { s.Write(body, 0, body.Length); }
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
             {
                 contentType = resp.ContentType ?? "";
@@ -320,6 +321,9 @@ internal static class CybeNex
                 foreach (KeyValuePair<string, string> n in replaced)
                 {
                     ZipArchiveEntry e = output.CreateEntry(n.Key, CompressionLevel.Optimal);
+                    // A new part takes the package's own date, not the clock: the same document
+                    // marked twice gives the same bytes, and an unchanged copy is not set aside.
+                    e.LastWriteTime = input.GetEntry("[Content_Types].xml").LastWriteTime;
                     using (Stream ws = e.Open())
                     {
                         byte[] b = Utf8.GetBytes(n.Value);
