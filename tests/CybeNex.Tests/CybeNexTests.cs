@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -26,7 +27,16 @@ public class CybeNexTests : IDisposable
     Process service;
     string serviceUrl;
 
-    public CybeNexTests() { documents = Path.Combine(temp, "documents"); }
+    // Xvfb resets, and refuses connections for a moment, each time its last client leaves. The
+    // tests hold one connection for the whole run, so that no program meets a reset.
+    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string display);
+    static readonly IntPtr Display = XOpenDisplay(null);
+
+    public CybeNexTests()
+    {
+        Assert.NotEqual(IntPtr.Zero, Display);
+        documents = Path.Combine(temp, "documents");
+    }
 
     public void Dispose()
     {
@@ -159,10 +169,10 @@ public class CybeNexTests : IDisposable
         string root = Path.Combine(temp, "root");
         var r = Run(links["7/a:b/Oferte/Oferta.docx"], root);
 
-        string local = Path.Combine(root, "7", "a_b", "Oferte", "Oferta.docx"), uuid = Opened(r.Log).Uuid;
-        Assert.Equal(0, r.Exit);
-        Assert.Equal(local, Opened(r.Log).Path);
-        Assert.Contains(Property("2", "QuarenoDocUuid", uuid), Part(local, "docProps/custom.xml"));
+        string local = Path.Combine(root, "7", "a_b", "Oferte", "Oferta.docx");
+        var opened = Opened(r.Log);
+        Assert.Equal((0, local), (r.Exit, opened.Path));
+        Assert.Contains(Property("2", "QuarenoDocUuid", opened.Uuid), Part(local, "docProps/custom.xml"));
         Assert.Contains("<Override PartName=\"/docProps/custom.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.custom-properties+xml\"/>", Part(local, "[Content_Types].xml"));
         Assert.Contains("Target=\"docProps/custom.xml\"", Part(local, "_rels/.rels"));
         using (var zip = new ZipArchive(new MemoryStream(sent)))
