@@ -19,7 +19,7 @@ internal static class EcmService
     static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
-    static int Main(string[] args)
+    static void Main(string[] args)
     {
         string documents = Path.GetFullPath(args[0]);
         string prefix = args.Length > 1 ? args[1] : "http://127.0.0.1:8080/app/ws/rest/v1/";
